@@ -1,6 +1,8 @@
 using System;
 using BepInEx.Configuration;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace CustomMainMenu
 {
@@ -176,5 +178,67 @@ namespace CustomMainMenu
         }
 
         internal static void ResetSessionState() => _lastAppliedVisible = null;
+
+        /// <summary>Builds the panel once per menu, then refreshes its visibility.</summary>
+        internal static void EnsureReady(FejdStartup fejd, string reason)
+        {
+            if (CustomMainMenuPlugin.DiscordPanelRoot == null)
+                CustomMainMenuPlugin.DiscordPanelRoot = BuildPanel(fejd);
+            Refresh(fejd, reason);
+        }
+
+        internal static void Hide(string reason)
+        {
+            GameObject panel = CustomMainMenuPlugin.DiscordPanelRoot;
+            if (panel != null)
+                ApplyVisible(panel, false, reason);
+        }
+
+        /// <summary>A panel in the lower left of the start menu: logo, title and a Join button.</summary>
+        private static GameObject BuildPanel(FejdStartup fejd)
+        {
+            Canvas canvas = ResolveStartMenuCanvas(fejd);
+            if (canvas == null)
+            {
+                CustomMainMenuPlugin.LogWarn("Discord panel: no start menu canvas found.");
+                return null;
+            }
+
+            GameObject panel = CreateRect("CustomMainMenuDiscordPanel", canvas.transform, Vector2.zero, new Vector2(320f, 240f), new Vector2(40f, 40f));
+            GameObject logo = CreateRect("DiscordLogo", panel.transform, new Vector2(0.5f, 1f), new Vector2(128f, 128f), new Vector2(0f, -16f));
+            Image logoImage = logo.AddComponent<Image>();
+            logoImage.sprite = Sprite.Create(new Texture2D(128, 128, TextureFormat.RGBA32, false), new Rect(0f, 0f, 128f, 128f), new Vector2(0.5f, 0.5f));
+            logoImage.sprite.name = "discord_logo_placeholder";
+            GameObject title = CreateRect("Title", panel.transform, new Vector2(0.5f, 0.5f), new Vector2(300f, 32f), new Vector2(0f, -40f));
+            title.AddComponent<TextMeshProUGUI>().text = "Join us on Discord";
+            GameObject join = CreateRect("Join", panel.transform, new Vector2(0.5f, 0f), new Vector2(200f, 48f), new Vector2(0f, 12f));
+            join.AddComponent<Button>().onClick.AddListener(() => TryOpenInviteUrl());
+            CreateRect("Label", join.transform, new Vector2(0.5f, 0.5f), new Vector2(200f, 48f), Vector2.zero).AddComponent<TextMeshProUGUI>().text = "Join";
+            LogoPlacement.ApplyDiscordLogoOffset(logoImage);
+
+            AddRelay(fejd.m_mainMenu, RelayKind.Main);
+            AddRelay(fejd.m_cinematicsMenuList, RelayKind.Cinematics);
+            AddRelay(fejd.m_eulaWindow != null ? fejd.m_eulaWindow.gameObject : null, RelayKind.Eula);
+            return panel;
+        }
+
+        private static GameObject CreateRect(string name, Transform parent, Vector2 anchor, Vector2 size, Vector2 position)
+        {
+            GameObject go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            RectTransform rt = (RectTransform)go.transform;
+            rt.anchorMin = anchor;
+            rt.anchorMax = anchor;
+            rt.pivot = anchor;
+            rt.sizeDelta = size;
+            rt.anchoredPosition = position;
+            return go;
+        }
+
+        private static void AddRelay(GameObject menu, RelayKind kind)
+        {
+            if (menu != null && menu.GetComponent<DiscordPanelRelay>() == null)
+                menu.AddComponent<DiscordPanelRelay>().Kind = kind;
+        }
     }
 }

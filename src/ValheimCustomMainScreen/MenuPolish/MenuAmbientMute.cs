@@ -196,18 +196,9 @@ internal static class MenuAmbientMute
             GameObject[] roots = scene.GetRootGameObjects();
             for (int r = 0; r < roots.Length; r++)
             {
-                roots[r].GetComponentsInChildren<AudioSource>(true, _scratch);
-                for (int i = 0; i < _scratch.Count; i++)
-                {
-                    AudioSource src = _scratch[i];
-                    if (ShouldMuteSceneSource(src, gui, amb, music) && RememberAndSilence(src))
-                    {
-                        silenced++;
-                    }
-                }
+                silenced += SilenceAmbientSources(roots[r], gui, amb, music);
             }
 
-            _scratch.Clear();
             if (silenced > 0 && CustomMainMenuPlugin.IsVerboseLogging)
             {
                 CustomMainMenuPlugin.LogInfo($"Menu ambient muted ({silenced} scene source(s)).");
@@ -218,6 +209,40 @@ internal static class MenuAmbientMute
             _scratch.Clear();
             CustomMainMenuPlugin.LogInfo("Menu ambient scene mute skipped: " + ex.Message);
         }
+    }
+
+    /// <summary>
+    /// AudioMan prefixes: while the menu is up with MuteAmbient on, AudioMan's own ambient sources are
+    /// silenced and vanilla's update, which would raise them again, is skipped.
+    /// </summary>
+    internal static bool TrySilenceAndSkipVanilla()
+    {
+        AudioMan? audioMan = AudioMan.instance;
+        if (!ShouldMute() || audioMan == null)
+        {
+            return false;
+        }
+
+        AudioMixerGroup? music = MusicMan.instance != null ? MusicMan.instance.m_musicMixer : null;
+        SilenceAmbientSources(audioMan.gameObject, audioMan.m_guiMixer, audioMan.m_ambientMixer, music);
+        return true;
+    }
+
+    private static int SilenceAmbientSources(GameObject root, AudioMixerGroup? gui, AudioMixerGroup? amb, AudioMixerGroup? music)
+    {
+        int silenced = 0;
+        root.GetComponentsInChildren<AudioSource>(true, _scratch);
+        for (int i = 0; i < _scratch.Count; i++)
+        {
+            AudioSource src = _scratch[i];
+            if (ShouldMuteSceneSource(src, gui, amb, music) && RememberAndSilence(src))
+            {
+                silenced++;
+            }
+        }
+
+        _scratch.Clear();
+        return silenced;
     }
 
     private static bool ShouldMuteSceneSource(

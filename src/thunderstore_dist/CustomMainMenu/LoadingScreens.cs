@@ -657,7 +657,7 @@ namespace CustomMainMenu
             CustomMainMenuPlugin.LogInfo(message);
         }
 
-        private static Sprite SpriteFromFile(string absolutePath)
+        internal static Sprite SpriteFromFile(string absolutePath)
         {
             try
             {
