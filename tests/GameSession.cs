@@ -88,7 +88,7 @@ namespace CustomMainMenu.Tests
                 .FirstOrDefault(go => go.name == name);
         }
 
-        public static T Find<T>(string name) => Find(name).GetComponent<T>();
+        public static T Find<T>(string name) => Find(name) is GameObject go ? go.GetComponent<T>() : default;
 
         public static bool Shown(string name)
         {
