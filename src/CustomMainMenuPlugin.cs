@@ -151,7 +151,7 @@ namespace CustomMainMenu
 
         internal static string GetAssetRootPath() => Path.Combine(Paths.ConfigPath, AssetFolderName);
 
-        internal static string GetPluginDefaultsRoot() => Path.GetDirectoryName(Instance != null ? Instance.Info.Location : typeof(CustomMainMenuPlugin).Assembly.Location);
+        internal static string GetPluginDefaultsRoot() => Path.GetDirectoryName(typeof(CustomMainMenuPlugin).Assembly.Location);
 
         internal static string GetLogoPath() => FindAsset("logo.png", "logo.jpg");
 

@@ -51,6 +51,7 @@ namespace CustomMainMenu.Tests
             FejdStartup.instance.OnCinematicsStop();
             Assert.True(Custom.isPlaying);
             Assert.True(World.mute);
+            Assert.False(World.isPlaying);
         }
 
         [Fact]

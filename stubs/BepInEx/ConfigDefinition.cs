@@ -1,4 +1,4 @@
-// Stand-in for BepInEx: the section/key of a setting, its description and the change event arguments.
+// Stand-in for BepInEx: the section/key of a setting and its description.
 using System;
 
 namespace BepInEx.Configuration
@@ -7,8 +7,8 @@ namespace BepInEx.Configuration
     {
         public ConfigDefinition(string section, string key)
         {
-            Section = section ?? throw new ArgumentNullException(nameof(section));
-            Key = key ?? throw new ArgumentNullException(nameof(key));
+            Section = section;
+            Key = key;
         }
 
         public string Section { get; }
@@ -38,25 +38,10 @@ namespace BepInEx.Configuration
         {
             Description = description ?? string.Empty;
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
-
-        public static ConfigDescription Empty { get; } = new ConfigDescription(string.Empty);
 
         public string Description { get; }
 
         public AcceptableValueBase AcceptableValues { get; }
-
-        public object[] Tags { get; }
-    }
-
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting)
-        {
-            ChangedSetting = changedSetting;
-        }
-
-        public ConfigEntryBase ChangedSetting { get; }
     }
 }

@@ -14,11 +14,7 @@ namespace BepInEx.Configuration
             Definition = definition;
             SettingType = settingType;
             DefaultValue = defaultValue;
-            Description = description ?? ConfigDescription.Empty;
-            if (Description.AcceptableValues != null && !settingType.IsAssignableFrom(Description.AcceptableValues.ValueType))
-            {
-                throw new ArgumentException("AcceptableValues type does not match the setting type " + settingType.Name);
-            }
+            Description = description ?? new ConfigDescription(string.Empty);
         }
 
         public ConfigFile ConfigFile { get; }
@@ -90,7 +86,6 @@ namespace BepInEx.Configuration
             {
                 value = type == typeof(string) ? text
                     : type == typeof(bool) ? bool.Parse(text.Trim())
-                    : type.IsEnum ? Enum.Parse(type, text.Trim(), true)
                     : Convert.ChangeType(text.Trim(), type, CultureInfo.InvariantCulture);
                 return text != null;
             }

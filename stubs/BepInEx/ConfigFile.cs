@@ -9,7 +9,7 @@ using System.Text;
 
 namespace BepInEx.Configuration
 {
-    public class ConfigFile : IDictionary<ConfigDefinition, ConfigEntryBase>
+    public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntryBase>>
     {
         private readonly object _lock = new object();
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
@@ -24,7 +24,7 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
-            ConfigFilePath = Path.GetFullPath(configPath ?? throw new ArgumentNullException(nameof(configPath)));
+            ConfigFilePath = Path.GetFullPath(configPath);
             _owner = ownerMetadata;
             if (File.Exists(ConfigFilePath))
             {
@@ -36,27 +36,11 @@ namespace BepInEx.Configuration
             }
         }
 
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-
         public string ConfigFilePath { get; }
 
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public int Count => _entries.Count;
-
-        public bool IsReadOnly => true;
-
-        public ICollection<ConfigDefinition> Keys => _bindOrder.Select(e => e.Definition).ToArray();
-
-        ICollection<ConfigEntryBase> IDictionary<ConfigDefinition, ConfigEntryBase>.Values => _bindOrder.ToArray();
-
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-
-        ConfigEntryBase IDictionary<ConfigDefinition, ConfigEntryBase>.this[ConfigDefinition key]
-        {
-            get => this[key];
-            set => throw new NotSupportedException();
-        }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -100,7 +84,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public void Reload()
+        private void Reload()
         {
             lock (_lock)
             {
@@ -197,14 +181,11 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
             if (SaveOnConfigSet && !_reloading)
             {
                 Save();
             }
         }
-
-        public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
 
         public bool TryGetValue(ConfigDefinition key, out ConfigEntryBase value) => _entries.TryGetValue(key, out value);
 
@@ -215,28 +196,5 @@ namespace BepInEx.Configuration
         }
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-        bool ICollection<KeyValuePair<ConfigDefinition, ConfigEntryBase>>.Contains(KeyValuePair<ConfigDefinition, ConfigEntryBase> item)
-        {
-            return TryGetValue(item.Key, out ConfigEntryBase value) && ReferenceEquals(value, item.Value);
-        }
-
-        void ICollection<KeyValuePair<ConfigDefinition, ConfigEntryBase>>.CopyTo(KeyValuePair<ConfigDefinition, ConfigEntryBase>[] array, int arrayIndex)
-        {
-            foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> kv in this)
-            {
-                array[arrayIndex++] = kv;
-            }
-        }
-
-        void IDictionary<ConfigDefinition, ConfigEntryBase>.Add(ConfigDefinition key, ConfigEntryBase value) => throw new NotSupportedException();
-
-        bool IDictionary<ConfigDefinition, ConfigEntryBase>.Remove(ConfigDefinition key) => throw new NotSupportedException();
-
-        void ICollection<KeyValuePair<ConfigDefinition, ConfigEntryBase>>.Add(KeyValuePair<ConfigDefinition, ConfigEntryBase> item) => throw new NotSupportedException();
-
-        bool ICollection<KeyValuePair<ConfigDefinition, ConfigEntryBase>>.Remove(KeyValuePair<ConfigDefinition, ConfigEntryBase> item) => throw new NotSupportedException();
-
-        void ICollection<KeyValuePair<ConfigDefinition, ConfigEntryBase>>.Clear() => throw new NotSupportedException();
     }
 }

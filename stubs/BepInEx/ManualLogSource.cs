@@ -18,8 +18,6 @@ namespace BepInEx.Logging
 
         public void LogError(object data) => Write("Error", data);
 
-        public void LogDebug(object data) => Write("Debug", data);
-
         private void Write(string level, object data)
         {
             Console.Out.WriteLine("[" + level + ":" + SourceName + "] " + data);

@@ -101,7 +101,7 @@ namespace UnityEngine
         public string text { get; }
     }
 
-    public enum AudioType { UNKNOWN, OGGVORBIS, WAV, MPEG }
+    public enum AudioType { OGGVORBIS }
 
     public sealed class AudioClip : Object
     {

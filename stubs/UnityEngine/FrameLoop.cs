@@ -94,8 +94,6 @@ namespace UnityEngine
 
         public static float realtimeSinceStartup { get; private set; }
 
-        public static float time => realtimeSinceStartup;
-
         public static int frameCount { get; private set; }
 
         internal static void Advance(float seconds)
@@ -142,8 +140,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-
-        public float progress => isDone ? 1f : 0f;
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -288,8 +284,6 @@ namespace UnityEngine.SceneManagement
 
         public string name => _data?.Name;
 
-        public bool isLoaded => _data != null && (_data == SceneManager.ActiveData || _data == SceneManager.DontDestroyScene);
-
         public GameObject[] GetRootGameObjects() => _data?.Roots.Where(go => go).ToArray() ?? new GameObject[0];
 
         public static bool operator ==(Scene a, Scene b) => a._data == b._data;
@@ -309,10 +303,6 @@ namespace UnityEngine.SceneManagement
 
         /// <summary>Builds a scene's objects by name; the game stand-in sets it, as its scene files would.</summary>
         public static Action<string> SceneBuilder;
-
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-
-        public static Scene GetActiveScene() => new Scene(ActiveData);
 
         /// <summary>All loaded scenes: the active one, then the one that DontDestroyOnLoad keeps.</summary>
         public static Scene[] GetLoadedScenes() => new[] { new Scene(ActiveData), new Scene(DontDestroyScene) };
@@ -336,7 +326,6 @@ namespace UnityEngine.SceneManagement
 
             ActiveData = new SceneData(name);
             SceneBuilder?.Invoke(name);
-            sceneLoaded?.Invoke(new Scene(ActiveData), LoadSceneMode.Single);
         }
 
         internal static void Reset()
@@ -346,6 +335,4 @@ namespace UnityEngine.SceneManagement
             DontDestroyScene = new SceneData("DontDestroyOnLoad");
         }
     }
-
-    public enum LoadSceneMode { Single, Additive }
 }

@@ -50,8 +50,6 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
-
         public static Vector3 one => new Vector3(1f, 1f, 1f);
 
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
@@ -144,10 +142,6 @@ namespace UnityEngine
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
 
-        public static Color black => new Color(0f, 0f, 0f, 1f);
-
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
-
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
 
         public override string ToString() => FormattableString.Invariant($"RGBA({r:0.###}, {g:0.###}, {b:0.###}, {a:0.###})");
@@ -179,11 +173,7 @@ namespace UnityEngine
 
         public static float Min(float a, float b) => Math.Min(a, b);
 
-        public static float Max(float a, float b) => Math.Max(a, b);
-
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-
-        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
 
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
 

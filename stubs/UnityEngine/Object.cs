@@ -72,8 +72,6 @@ namespace UnityEngine
             }
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
@@ -103,8 +101,6 @@ namespace UnityEngine
 
             return found.ToArray();
         }
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).FirstOrDefault();
     }
 
     public sealed class GameObject : Object
@@ -473,8 +469,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Unity] " + message);
-
         public static void LogWarning(object message) => Console.WriteLine("[Unity warning] " + message);
 
         public static void LogException(Exception ex) => Console.WriteLine("[Unity exception] " + ex);

@@ -9,8 +9,6 @@ namespace UnityEngine
         private Transform _parent;
         internal readonly List<Transform> Children = new List<Transform>();
 
-        public Vector3 localPosition { get; set; }
-
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Quaternion localRotation { get; set; } = Quaternion.identity;
@@ -84,7 +82,6 @@ namespace UnityEngine
                 child._parent = this;
             }
 
-            localPosition = old.localPosition;
             localScale = old.localScale;
             localRotation = old.localRotation;
         }
@@ -100,19 +97,6 @@ namespace UnityEngine
             }
 
             return false;
-        }
-
-        public Transform Find(string childName)
-        {
-            foreach (Transform child in Children)
-            {
-                if (child.name == childName)
-                {
-                    return child;
-                }
-            }
-
-            return null;
         }
     }
 

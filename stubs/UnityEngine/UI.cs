@@ -17,11 +17,8 @@ namespace UnityEngine
 
     public sealed class CanvasRenderer : Component
     {
-        private float _alpha = 1f;
+        public float GetAlpha() => 1f;
 
-        public float GetAlpha() => _alpha;
-
-        public void SetAlpha(float alpha) => _alpha = alpha;
     }
 }
 
@@ -32,8 +29,6 @@ namespace UnityEngine.Events
         private readonly List<Action> _listeners = new List<Action>();
 
         public void AddListener(Action call) => _listeners.Add(call);
-
-        public void RemoveAllListeners() => _listeners.Clear();
 
         public void Invoke()
         {
@@ -99,7 +94,6 @@ namespace UnityEngine.UI
 
     public class Selectable : MonoBehaviour, INeedsRectTransform
     {
-        public bool interactable { get; set; } = true;
     }
 
     public class Button : Selectable
