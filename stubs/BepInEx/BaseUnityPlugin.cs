@@ -1,4 +1,4 @@
-// Stand-in for BepInEx: the base class of a plug-in, giving it Info, Config and Logger.
+// Stand-in for BepInEx: the base class of a plug-in, giving it Config and Logger.
 using System;
 using System.IO;
 using System.Reflection;
@@ -17,12 +17,9 @@ namespace BepInEx
                 throw new InvalidOperationException("Plug-in type " + GetType().FullName + " has no [BepInPlugin] attribute.");
             }
 
-            Info = new PluginInfo(metadata, GetType().Assembly.Location);
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true, metadata);
         }
-
-        public PluginInfo Info { get; }
 
         public ConfigFile Config { get; }
 

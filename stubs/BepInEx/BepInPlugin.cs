@@ -1,4 +1,4 @@
-// Stand-in for BepInEx: the plug-in attribute, plug-in info and the loader-set paths.
+// Stand-in for BepInEx: the plug-in attribute and the loader-set paths.
 using System;
 using System.IO;
 
@@ -19,19 +19,6 @@ namespace BepInEx
         public string Name { get; }
 
         public Version Version { get; }
-    }
-
-    public class PluginInfo
-    {
-        public PluginInfo(BepInPlugin metadata, string location)
-        {
-            Metadata = metadata;
-            Location = location;
-        }
-
-        public BepInPlugin Metadata { get; }
-
-        public string Location { get; }
     }
 
     public static class Paths

@@ -10,13 +10,11 @@ namespace BepInEx.Logging
             SourceName = sourceName;
         }
 
-        public string SourceName { get; }
+        private string SourceName { get; }
 
         public void LogInfo(object data) => Write("Info", data);
 
         public void LogWarning(object data) => Write("Warning", data);
-
-        public void LogError(object data) => Write("Error", data);
 
         private void Write(string level, object data)
         {

@@ -110,10 +110,6 @@ namespace UnityEngine
         private bool _activeSelf = true;
         internal SceneData Scene;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -133,8 +129,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-
-        public GameObject gameObject => this;
 
         public bool activeSelf => _activeSelf;
 
