@@ -69,12 +69,12 @@ namespace CustomMainMenu
 
         private void OnDestroy()
         {
+            _harmony?.UnpatchAll(PluginGuid);
             MenuMusic.StopImmediate();
             LoadingScreens.StopAllWatchers("plug-in unloaded");
             MenuAmbientMute.Shutdown();
             MenuChangelog.Shutdown();
             WorldMusicMute.Release();
-            _harmony?.UnpatchAll(PluginGuid);
             MainMenuActive = false;
             Instance = null;
         }
@@ -115,7 +115,17 @@ namespace CustomMainMenu
             }
 
             MainMenuActive = false;
-            WorldMusicMute.Release();
+            if (!IsActive)
+            {
+                MenuMusic.StopImmediate();
+            }
+
+            // Custom music still playing through the world load keeps the world music muted until it stops.
+            if (!MenuMusic.IsPlaying)
+            {
+                WorldMusicMute.Release();
+            }
+
             MenuAmbientMute.Restore();
             MenuChangelog.StopWatching();
             DiscordPanelVisibility.ResetSessionState();

@@ -24,8 +24,10 @@ namespace CustomMainMenu.Tests
             FejdStartup.instance.OnWorldStart();
             game.Wait(Game.SpawnSeconds);
             Assert.True(Custom.isPlaying);
+            Assert.True(World.mute);
             game.Wait(3f);
             Assert.Null(GameSession.Find("CustomMainMenuMusicAudio"));
+            Assert.False(World.mute);
 
             Game.instance.Logout();
             game.Wait(1f);
@@ -47,6 +49,8 @@ namespace CustomMainMenu.Tests
             using var game = new GameSession().Ogg("mainmenu.ogg").Boot();
             FejdStartup.instance.OnCinematicsPlay();
             Assert.True(Custom.isPaused);
+            Assert.Equal("music_intro", World.clip.name);
+            Assert.False(World.mute);
 
             FejdStartup.instance.OnCinematicsStop();
             Assert.True(Custom.isPlaying);
@@ -57,11 +61,48 @@ namespace CustomMainMenu.Tests
         [Fact]
         public void NotOggSlot_IsSkippedWithOneWarning_AndTheNextUsableOnePlays()
         {
-            using var game = new GameSession().Settings("[Main Menu]\nMusicSelectionMode = InOrder\nMusicOrder = 4,5\n")
+            using var game = new GameSession().Settings("[General]\nVerboseLogging = true\n[Main Menu]\nMusicSelectionMode = InOrder\nMusicOrder = 4,5\n")
                 .File("mainmenu4.ogg", "not ogg").Ogg("mainmenu5.ogg").Boot();
 
+            Assert.Contains("MusicFixedSlot=1, music files=4=", game.Log);
             Assert.Single(game.Log.Split('\n'), l => l.Contains("Menu music slot 4 skipped"));
             Assert.Equal("mainmenu5", Custom.clip.name);
+        }
+
+        [Fact]
+        public void BackOnTheMenuDuringTheFade_TheMusicPlaysAgain()
+        {
+            using var game = new GameSession().Ogg("mainmenu.ogg").Boot();
+            FejdStartup.instance.OnJoinStart();
+            game.Wait(0.5f);
+            Game.instance.Logout();
+            game.Wait(4f);
+
+            Assert.NotNull(Custom);
+            Assert.True(Custom.isPlaying);
+        }
+
+        [Fact]
+        public void TurnedOffOnTheMenu_TheMusicStopsWithTheMenu_AndTheWorldMusicIsHeard()
+        {
+            using var game = new GameSession().Ogg("mainmenu.ogg").Boot();
+            game.Set("General", "Enabled", "false");
+            FejdStartup.instance.OnWorldStart();
+            game.Wait(1f);
+
+            Assert.Null(Custom);
+            Assert.False(World.mute);
+        }
+
+        [Fact]
+        public void UnloadedOnTheMenu_TheVanillaMenuTrackIsHeard()
+        {
+            using var game = new GameSession().Ogg("mainmenu.ogg").Boot();
+            AudioSource world = World;
+            UnityEngine.Object.Destroy(GameHost.Plugin.gameObject);
+
+            Assert.False(world.mute);
+            Assert.Equal("music_menu", world.clip.name);
         }
 
         [Fact]

@@ -88,6 +88,7 @@ namespace CustomMainMenu
 
         internal static string DescribeConfig()
         {
+            RefreshTrackState();
             string order = string.IsNullOrWhiteSpace(_order?.Value) ? "(every file)" : _order.Value;
             return $"MusicSelectionMode={Mode}, MusicOrder={order}, MusicFixedSlot={FixedSlot}, music files={MenuMusicPlaylist.DescribeSlots()}.";
         }
@@ -106,6 +107,9 @@ namespace CustomMainMenu
             }
         }
 
+        /// <summary>True while a custom track is loaded, playing, paused or fading out.</summary>
+        internal static bool IsPlaying => _source != null && _clip != null;
+
         internal static void RefreshTrackState()
         {
             MenuMusicPlaylist.Scan(CustomMainMenuPlugin.GetAssetRootPath(), CustomMainMenuPlugin.GetPluginDefaultsRoot());
@@ -115,6 +119,11 @@ namespace CustomMainMenu
 
         internal static void ResetForNewMenu()
         {
+            if (_fadeRoutine != null)
+            {
+                StopImmediate();
+            }
+
             Committed = false;
         }
 
@@ -360,6 +369,12 @@ namespace CustomMainMenu
 
         internal static void PauseForCinematic()
         {
+            // The cinematic's own track plays on the world music source, so it must be heard.
+            if (MusicMan.instance != null)
+            {
+                MusicManAccess.ReleaseMainMenuMute(MusicMan.instance);
+            }
+
             if (_source != null && _source.isPlaying)
             {
                 _source.Pause();
@@ -504,6 +519,9 @@ namespace CustomMainMenu
             {
                 UnityEngine.Object.Destroy(clip);
             }
+
+            // Nothing here plays any more: the world music may be heard again.
+            WorldMusicMute.Release();
         }
     }
 }

@@ -2,7 +2,7 @@ namespace CustomMainMenu
 {
     /// <summary>
     /// Keeps the world MusicMan silent while the custom menu music plays, and gives it back when
-    /// the menu music gives up or the menu is left.
+    /// the menu music gives up or stops, or the menu is left without it.
     /// </summary>
     internal static class WorldMusicMute
     {
