@@ -31,12 +31,18 @@ namespace CustomMainMenu.Tests
             Assert.Equal("logo.png", GameSession.SpriteOf("TitleLogo"));
             Assert.Equal(-50f, Image("TitleLogo").rectTransform.anchoredPosition.y);
 
+            Assert.False(GameSession.Shown("Flames"));
+
             game.Wait(Game.SpawnSeconds + 1f);
             Assert.Equal("loading_bkg", GameSession.SpriteOf("LoadingImage"));
+            Assert.Equal(new Vector2(1600f, 900f), Image("LoadingImage").rectTransform.sizeDelta);
             Assert.True(GameSession.Shown("TopLetterbox"));
             Assert.True(Image("TipBackdrop").enabled);
+            Assert.True(Image("TipBackdrop").raycastTarget);
             Assert.Equal("valheim_logo_fire", GameSession.SpriteOf("TitleLogo"));
+            Assert.True(GameSession.Shown("Flames"));
             Assert.Equal(-20f, Image("TitleLogo").rectTransform.anchoredPosition.y);
+            Hud.instance.UpdateLoadingTip();
             Assert.Equal(3, Hud.instance.m_loadingTips.Count);
         }
 
@@ -55,11 +61,13 @@ namespace CustomMainMenu.Tests
         }
 
         [Fact]
-        public void WithoutTheTipsFile_VanillaTipsStay_AndTheLogSaysSo()
+        public void WithoutTheTipsOrLogoFile_VanillaTipsStay_AndTheHiddenLetterboxStillHidesTheFieryLogo()
         {
-            using var game = new GameSession().Settings("[Loading Screen]\nUseCustomTips = true\n").Boot();
+            using var game = new GameSession().Settings(AllOn).Boot();
             FejdStartup.instance.OnWorldStart();
             game.Wait(0.5f);
+
+            Assert.False(GameSession.Shown("TitleLogo"));
 
             Assert.Contains("customtips.txt was not found; vanilla tips stay.", game.Log);
             Assert.Contains(GameSession.Find<TMPro.TMP_Text>("TipText").text, Hud.instance.m_loadingTips);

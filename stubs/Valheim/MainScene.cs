@@ -66,7 +66,9 @@ public class Hud : MonoBehaviour
         m_loadingImage = Ui.Image(Ui.Centered("LoadingImage", screen.transform, 1600f, 900f), "loading_bkg", 1600, 900);
         var top = new Vector2(0.5f, 1f);
         Ui.Image(Ui.Make("TopLetterbox", screen.transform, new Vector2(0f, 1f), Vector2.one, top, new Vector2(0f, 160f), Vector2.zero), "black", 4, 4);
-        Ui.Image(Ui.Make("TitleLogo", screen.transform, top, top, top, new Vector2(500f, 120f), new Vector2(0f, -20f)), "valheim_logo_fire", 500, 120);
+        GameObject titleLogo = Ui.Make("TitleLogo", screen.transform, top, top, top, new Vector2(500f, 120f), new Vector2(0f, -20f));
+        Ui.Image(titleLogo, "valheim_logo_fire", 500, 120);
+        Ui.Image(Ui.Stretch("Flames", titleLogo.transform), "fire_fx", 500, 120);
         GameObject backdrop = Ui.Make("TipBackdrop", screen.transform, Vector2.zero, new Vector2(1f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 140f), Vector2.zero);
         Ui.Image(backdrop, "black", 4, 4);
         m_loadingTip = Ui.Label(Ui.Centered("TipText", backdrop.transform, 1400f, 80f), string.Empty);

@@ -224,6 +224,8 @@ internal static class LoadingTips
 
     internal static void ResetSession()
     {
+        // Until the next load reads the file again, later tip changes keep Valheim's own tips.
+        CachedTips.Clear();
         RestoreVanilla(Hud.instance);
     }
 

@@ -31,6 +31,12 @@ namespace CustomMainMenu
         private static Sprite _artSprite;
         private static Sprite _artOriginalSprite;
         private static Color _artOriginalColor;
+        private static bool _artOriginalPreserveAspect;
+        private static Vector2 _artOriginalAnchorMin;
+        private static Vector2 _artOriginalAnchorMax;
+        private static Vector2 _artOriginalPivot;
+        private static Vector2 _artOriginalSizeDelta;
+        private static Vector2 _artOriginalAnchoredPos;
         private static bool _chromeApplied;
         private static GameObject _hiddenTopBar;
         private static GameObject _hiddenLogoGo;
@@ -45,6 +51,7 @@ namespace CustomMainMenu
         private static Image _logoOffsetImage;
         private static bool _logoPosCaptured;
         private static readonly List<Image> _disabledBackdrops = new List<Image>(4);
+        private static readonly List<GameObject> _hiddenLogoChildren = new List<GameObject>(4);
         private static Sprite _customLoadingLogoSprite;
         private readonly static Vector3[] _childCorners = new Vector3[4];
         private readonly static Vector3[] _parentCorners = new Vector3[4];
@@ -182,6 +189,13 @@ namespace CustomMainMenu
 
                 _artOriginalSprite = image.sprite;
                 _artOriginalColor = image.color;
+                _artOriginalPreserveAspect = image.preserveAspect;
+                RectTransform rt = image.rectTransform;
+                _artOriginalAnchorMin = rt.anchorMin;
+                _artOriginalAnchorMax = rt.anchorMax;
+                _artOriginalPivot = rt.pivot;
+                _artOriginalSizeDelta = rt.sizeDelta;
+                _artOriginalAnchoredPos = rt.anchoredPosition;
 
                 ApplyLoadingImage(image, sprite);
 
@@ -292,9 +306,9 @@ namespace CustomMainMenu
 
             if (logoImage != null && logoScore >= 40)
             {
-                if (useLogo)
+                if (useLogo && TryApplyCustomLoadingLogo(logoImage, trigger))
                 {
-                    TryApplyCustomLoadingLogo(logoImage, trigger);
+                    // The custom logo stands where the vanilla one was.
                 }
                 else if (hideTop)
                 {
@@ -323,14 +337,14 @@ namespace CustomMainMenu
             _chromeApplied = true;
         }
 
-        private static void TryApplyCustomLoadingLogo(Image logo, string trigger)
+        private static bool TryApplyCustomLoadingLogo(Image logo, string trigger)
         {
             string logoPath = CustomMainMenuPlugin.GetLogoPath();
             if (string.IsNullOrEmpty(logoPath) || !File.Exists(logoPath))
             {
                 LogLoading("Custom loading logo skipped (" + trigger + "): logo file missing.");
                 ApplyLoadingLogoOffset(logo);
-                return;
+                return false;
             }
 
             Sprite sprite = CustomMainMenuPlugin.LoadSpriteFromDisk(logoPath);
@@ -338,7 +352,7 @@ namespace CustomMainMenu
             {
                 LogLoading("Custom loading logo skipped (" + trigger + "): decode failed.");
                 ApplyLoadingLogoOffset(logo);
-                return;
+                return false;
             }
 
             _logoImage = logo;
@@ -356,6 +370,15 @@ namespace CustomMainMenu
                 logo.gameObject.SetActive(true);
             }
 
+            for (int i = 0; i < logo.transform.childCount; i++)
+            {
+                GameObject child = logo.transform.GetChild(i).gameObject;
+                if (child.activeSelf)
+                {
+                    _hiddenLogoChildren.Add(child);
+                }
+            }
+
             CustomMainMenuPlugin.HideLogoVfxChildren(logo.transform);
             ApplyLoadingLogoOffset(logo);
 
@@ -363,6 +386,8 @@ namespace CustomMainMenu
             {
                 LogLoading("Custom loading logo applied (" + trigger + "): " + GetHierarchyPath(logo.transform) + ".");
             }
+
+            return true;
         }
 
         private static void ApplyLoadingLogoOffset(Image logo)
@@ -722,6 +747,13 @@ namespace CustomMainMenu
                 image.sprite = _artOriginalSprite;
                 image.overrideSprite = _artOriginalSprite;
                 image.color = _artOriginalColor;
+                image.preserveAspect = _artOriginalPreserveAspect;
+                RectTransform rt = image.rectTransform;
+                rt.anchorMin = _artOriginalAnchorMin;
+                rt.anchorMax = _artOriginalAnchorMax;
+                rt.pivot = _artOriginalPivot;
+                rt.sizeDelta = _artOriginalSizeDelta;
+                rt.anchoredPosition = _artOriginalAnchoredPos;
                 image.SetAllDirty();
             }
 
@@ -827,6 +859,16 @@ namespace CustomMainMenu
 
             _logoImage = null;
 
+            for (int i = 0; i < _hiddenLogoChildren.Count; i++)
+            {
+                if (_hiddenLogoChildren[i])
+                {
+                    _hiddenLogoChildren[i].SetActive(true);
+                }
+            }
+
+            _hiddenLogoChildren.Clear();
+
             if (_logoOffsetImage && _logoOffsetImage.rectTransform != null)
             {
                 _logoOffsetImage.rectTransform.anchoredPosition = _logoOriginalAnchoredPos;
@@ -853,6 +895,7 @@ namespace CustomMainMenu
                 if (img != null)
                 {
                     img.enabled = true;
+                    img.raycastTarget = true;
                 }
             }
 
