@@ -42,20 +42,28 @@ namespace CustomMainMenu.Tests
         }
 
         [Fact]
-        public void OverrideOff_PutsOurTextAboveVanillas()
+        public void OverrideOff_PutsOurTextAboveVanillas_AndAClearedTitleIsVanillasAgain()
         {
-            using var game = new GameSession().Settings("[Changelog]\nOverrideVanillaText = false\n").File("changelog.txt", "Ours").Boot();
+            using var game = new GameSession().Settings("[Changelog]\nOverrideVanillaText = false\nTitleText = News\n").File("changelog.txt", "Ours").Boot();
 
             Assert.StartsWith("Ours\n\nPatch 0.220.3", PanelText.Replace("\r", string.Empty));
+            Assert.Equal("News", GameSession.Find<TMP_Text>("Topic").text);
+            game.Set("Changelog", "TitleText", string.Empty);
+            Assert.Equal("Changelog", GameSession.Find<TMP_Text>("Topic").text);
         }
 
         [Fact]
-        public void UseCustomTextWithoutAFile_LeavesThePanelClosed()
+        public void UseCustomTextWithoutAFile_LeavesThePanelToVanilla_EvenAcrossACinematic()
         {
             using var game = new GameSession().Boot();
 
             Assert.False(GameSession.Shown("ChangeLog"));
             Assert.Contains("Changelog file not found", game.Log);
+
+            GameSession.Find<UnityEngine.UI.Button>("ChangelogButton").onClick.Invoke();
+            FejdStartup.instance.OnCinematicsPlay();
+            FejdStartup.instance.OnCinematicsStop();
+            Assert.True(GameSession.Shown("ChangeLog"));
         }
     }
 }

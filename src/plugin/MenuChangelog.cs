@@ -179,6 +179,8 @@ namespace CustomMainMenu
 
         internal static void OnChangeLogStart(ChangeLog instance)
         {
+            // Give the label its vanilla title back first, so that it is read again as vanilla's.
+            SetTitleText(_vanillaTitle);
             _changeLog = instance;
             _titleLabel = null;
             _titleTextLabel = null;
@@ -235,7 +237,7 @@ namespace CustomMainMenu
         internal static void HideForCinematic()
         {
             FejdStartup fejd = FejdStartup.instance;
-            if (fejd == null || fejd.m_changeLog == null || !fejd.m_changeLog.activeSelf)
+            if (fejd == null || fejd.m_changeLog == null || !fejd.m_changeLog.activeSelf || !ShouldShowPanel())
             {
                 return;
             }
