@@ -306,11 +306,8 @@ namespace CustomMainMenu
 
             if (logoImage != null && logoScore >= 40)
             {
-                if (useLogo && TryApplyCustomLoadingLogo(logoImage, trigger))
-                {
-                    // The custom logo stands where the vanilla one was.
-                }
-                else if (hideTop)
+                bool customLogoShown = useLogo && TryApplyCustomLoadingLogo(logoImage, trigger);
+                if (!customLogoShown && hideTop)
                 {
                     logoImage.gameObject.SetActive(false);
                     _hiddenLogoGo = logoImage.gameObject;
@@ -319,7 +316,7 @@ namespace CustomMainMenu
                         LogLoading("Vanilla loading logo hidden (" + trigger + "): " + GetHierarchyPath(logoImage.transform) + ".");
                     }
                 }
-                else
+                else if (!customLogoShown)
                 {
                     ApplyLoadingLogoOffset(logoImage);
                 }
