@@ -685,7 +685,7 @@ namespace CustomMainMenu
             {
                 byte[] bytes = System.IO.File.ReadAllBytes(absolutePath);
                 Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                if (!TextureDecode.LoadImage(texture, bytes, true))
+                if (!ImageConversion.LoadImage(texture, bytes, true))
                 {
                     UnityEngine.Object.Destroy(texture);
                     return null;
