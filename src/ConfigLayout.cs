@@ -74,8 +74,8 @@ internal static class ConfigLayout
             using (StreamWriter writer = new StreamWriter(stream, new UTF8Encoding(false)))
             {
                 writer.NewLine = "\r\n";
-                writer.WriteLine("## Settings file was created by plugin Custom Main Menu v1.6.0");
-                writer.WriteLine("## Plugin GUID: solvono.custommainmenu");
+                writer.WriteLine($"## Settings file was created by plugin {CustomMainMenuPlugin.PluginName} v{CustomMainMenuPlugin.PluginVersion}");
+                writer.WriteLine($"## Plugin GUID: {CustomMainMenuPlugin.PluginGuid}");
                 writer.WriteLine();
 
                 HashSet<string> written = new HashSet<string>(StringComparer.Ordinal);
