@@ -49,7 +49,7 @@ namespace CustomMainMenu
 
             _fixedSlot = config.Bind("Main Menu", "MusicFixedSlot", 1,
                 new ConfigDescription("Slot played when MusicSelectionMode is Fixed. Ignored by the other modes.",
-                    new AcceptableValueRange<int>(1, 12)));
+                    new AcceptableValueRange<int>(1, MenuMusicPlaylist.MaxSlots)));
 
             _order.SettingChanged += OnOrderChanged;
             MenuMusicPlaylist.SetOrder(_order.Value);
@@ -256,7 +256,7 @@ namespace CustomMainMenu
 
         private static void WarnSlotOnce(int slot, string detail)
         {
-            int bit = slot >= 1 && slot <= 12 ? 1 << (slot - 1) : 0;
+            int bit = slot >= 1 && slot <= MenuMusicPlaylist.MaxSlots ? 1 << (slot - 1) : 0;
             if (bit != 0 && (_warnedSlotMask & bit) != 0)
             {
                 return;
