@@ -93,7 +93,7 @@ namespace CustomMainMenu
             return $"MusicSelectionMode={Mode}, MusicOrder={order}, MusicFixedSlot={FixedSlot}, music files={MenuMusicPlaylist.DescribeSlots()}.";
         }
 
-        /// <summary>True if at least one usable music file exists for the current save mode.</summary>
+        /// <summary>True if at least one usable music file exists in the slots that MusicOrder uses.</summary>
         internal static bool HasTrack
         {
             get
