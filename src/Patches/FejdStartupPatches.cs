@@ -3,7 +3,7 @@ using HarmonyLib;
 namespace CustomMainMenu.Patches
 {
     [HarmonyPatch(typeof(FejdStartup), nameof(FejdStartup.Start))]
-    public static class FejdStartup_Start_Postfix
+    public static class FejdStartup_Start_SkipIntro
     {
         private static void Prefix()
         {
