@@ -7,8 +7,8 @@ using UnityEngine.UI;
 namespace CustomMainMenu
 {
     /// <summary>
-    /// Replaces the in-game world loading background with the current pack's
-    /// loading art, matching the main menu art.
+    /// Replaces the in-game world loading background with the player's own
+    /// loading art, one loading*.png or loading*.jpg picked at random.
     ///
     /// When enabled, also hides Valheim's vanilla top letterbox bar and the
     /// tip backdrop, and swaps the golden title logo for the custom logo.
