@@ -196,6 +196,11 @@ namespace CustomMainMenu
 
             if (!ShouldShowPanel())
             {
+                if (fejd.m_changeLog.activeSelf)
+                {
+                    fejd.m_changeLog.SetActive(false);
+                }
+
                 return;
             }
 
