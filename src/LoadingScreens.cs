@@ -681,10 +681,11 @@ namespace CustomMainMenu
 
         internal static Sprite SpriteFromFile(string absolutePath)
         {
+            Texture2D texture = null;
             try
             {
                 byte[] bytes = System.IO.File.ReadAllBytes(absolutePath);
-                Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+                texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                 if (!ImageConversion.LoadImage(texture, bytes, true))
                 {
                     UnityEngine.Object.Destroy(texture);
@@ -696,8 +697,14 @@ namespace CustomMainMenu
                     new Rect(0f, 0f, texture.width, texture.height),
                     new Vector2(0.5f, 0.5f));
             }
-            catch
+            catch (System.Exception ex)
             {
+                CustomMainMenuPlugin.LogWarn("Image " + absolutePath + " could not be loaded: " + ex.Message);
+                if (texture != null)
+                {
+                    UnityEngine.Object.Destroy(texture);
+                }
+
                 return null;
             }
         }
